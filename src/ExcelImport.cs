@@ -32,7 +32,9 @@ namespace ResultsHistory
             Timestamp,
             Time,
             Boolean,
-            Text
+            Text,
+            Memo,    // variable-length text or binary whose SQL type is set by SqlTypeOverride
+            Fixed    // a fixed-size value whose SQL type is set by SqlTypeOverride
         }
 
         public sealed class Column

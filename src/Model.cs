@@ -113,7 +113,7 @@ namespace ResultsHistory
 
         // -------- what the header and context menus say --------
 
-        public bool Truncated { get { return TotalRows > Config.Rows || MemoryLimited; } }
+        public bool Truncated { get { return TotalRows > Limits.MaxRowsPerResultSet || MemoryLimited; } }
 
         public string Label { get { return IsPlanOnly ? "Plan " + Number : "Result " + Number; } }
 
@@ -217,15 +217,15 @@ namespace ResultsHistory
                 switch (State)
                 {
                     // Copying stops at the row limit, so progress is measured against the smaller
-                    // of TotalRows and Config.Rows.
-                    case CopyState.Loading:  return string.Format("Copying rows… {0:N0} of {1:N0} so far.", n, Math.Min(TotalRows, Config.Rows));
+                    // of TotalRows and Limits.MaxRowsPerResultSet.
+                    case CopyState.Loading:  return string.Format("Copying rows… {0:N0} of {1:N0} so far.", n, Math.Min(TotalRows, Limits.MaxRowsPerResultSet));
                     case CopyState.Stopped:  return string.Format("Partial copy: {0:N0} of {1:N0} rows. {2}", n, TotalRows, StateDetail);
                     case CopyState.Failed:   return string.Format("Partial copy: {0:N0} of {1:N0} rows. The copy failed and was stopped.", n, TotalRows);
                     default:
                         // Checked before the row limit, so the memory message wins when both
                         // apply.
                         if (MemoryLimited) { return string.Format("TRUNCATED: first {0:N0} of {1:N0} rows kept (memory limit {2:N0} MB per result)", n, TotalRows, 128L); }
-                        if (Truncated)     { return string.Format("TRUNCATED: first {0:N0} of {1:N0} rows kept (limit {2:N0})", n, TotalRows, Config.Rows); }
+                        if (Truncated)     { return string.Format("TRUNCATED: first {0:N0} of {1:N0} rows kept (limit {2:N0})", n, TotalRows, Limits.MaxRowsPerResultSet); }
                         return string.Format("{0:N0} row{1}", n, n == 1 ? "" : "s");
                 }
             }
@@ -346,12 +346,12 @@ namespace ResultsHistory
             foreach (WindowHistory w in _windows.Values)
             {
                 // Index 0 is the earliest tab added, so the per-window cap drops oldest first.
-                while (w.Tabs.Count > Config.Tabs) { Drop(w.Tabs[0]); }
+                while (w.Tabs.Count > Limits.MaxTabsPerWindow) { Drop(w.Tabs[0]); }
             }
             long bytes = TotalBytes;
             // The global cap may drop tabs from other windows, always the lowest Seq first. It
             // stops early if no tabs remain.
-            while (bytes > Config.MaxBytes)
+            while (bytes > Limits.MaxTotalBytes)
             {
                 HistoryTab oldest = _windows.Values.SelectMany(delegate (WindowHistory w) { return w.Tabs; })
                                             .OrderBy(delegate (HistoryTab t) { return t.Seq; }).FirstOrDefault();

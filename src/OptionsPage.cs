@@ -34,17 +34,17 @@ namespace ResultsHistory
         /// </summary>
         [Category("Limits (fixed in this version)")]
         [DisplayName("Max rows per result set")]
-        public int MaxRows { get { return Config.Rows; } }
+        public int MaxRows { get { return Limits.MaxRowsPerResultSet; } }
 
         [Category("Limits (fixed in this version)")]
         [DisplayName("Max tabs per query window")]
-        public int MaxTabs { get { return Config.Tabs; } }
+        public int MaxTabs { get { return Limits.MaxTabsPerWindow; } }
 
         /// <summary>
         /// Integer division rounds down, so 200,000,000 bytes shows as 190 MB.
         /// </summary>
         [Category("Limits (fixed in this version)")]
         [DisplayName("Memory ceiling (MB)")]
-        public long MaxMegabytes { get { return Config.MaxBytes / (1024L * 1024L); } }
+        public long MaxMegabytes { get { return Limits.MaxTotalBytes / (1024L * 1024L); } }
     }
 }

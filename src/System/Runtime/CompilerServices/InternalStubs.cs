@@ -7,6 +7,7 @@ namespace System.Runtime.CompilerServices
         /// One flag covers every member in the attributed scope.
         /// </summary>
         public NullableContextAttribute(byte flag) { Flag = flag; }
+        public readonly byte Flag;
     }
 
     [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Property | global::System.AttributeTargets.Field | global::System.AttributeTargets.Event | global::System.AttributeTargets.Parameter | global::System.AttributeTargets.ReturnValue | global::System.AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
@@ -18,6 +19,7 @@ namespace System.Runtime.CompilerServices
         /// </summary>
         public NullableAttribute(byte flag) { NullableFlags = new byte[] { flag }; }
         public NullableAttribute(byte[] flags) { NullableFlags = flags; }
+        public readonly byte[] NullableFlags;
     }
 
     [global::System.AttributeUsage(global::System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
@@ -27,6 +29,7 @@ namespace System.Runtime.CompilerServices
         /// Records which ref safety rules version the module follows.
         /// </summary>
         public RefSafetyRulesAttribute(int version) { Version = version; }
+        public readonly int Version;
     }
 }
 
