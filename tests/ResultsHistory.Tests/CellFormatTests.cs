@@ -22,9 +22,9 @@ namespace ResultsHistory.Tests
         [InlineData(ColumnKind.Text, "a\tb", false)]
         [InlineData(ColumnKind.Text, "a\nb", true)]
         [InlineData(ColumnKind.Binary, "0xABCD", false)]
-        public void LinksAreCellsTheGridCannotShowWhole(ColumnKind kind, string value, bool link)
+        public void LinksAreCellsTheGridCannotShowWhole(object kind, string value, bool link)
         {
-            Assert.Equal(link, CellFormat.IsLink(kind, value));
+            Assert.Equal(link, CellFormat.IsLink((ColumnKind)kind, value));
             Assert.True(CellFormat.IsLink(ColumnKind.Text, new string('x', 251)));
             Assert.True(CellFormat.IsLink(ColumnKind.Binary, "0x" + new string('0', 130)));
         }

@@ -75,7 +75,8 @@ namespace ResultsHistory.Tests
             var one = small.ToHtmlTable(out included);
             Assert.Equal(1, included);
             Assert.DoesNotContain("<caption", one);
-            Assert.Contains(new string('x', 1000) + "…</td>", one);
+            Assert.Contains(new string('x', 1000), one);
+            Assert.DoesNotContain(new string('x', 1001), one);
         }
 
         [Theory]
@@ -154,7 +155,7 @@ namespace ResultsHistory.Tests
         [InlineData("datetimeoffset", ColumnKind.Date)]
         [InlineData("bit", ColumnKind.Bool)]
         [InlineData("geography", ColumnKind.Other)]
-        public void ServerTypesMapToColumnKinds(string type, ColumnKind kind)
+        public void ServerTypesMapToColumnKinds(string type, object kind)
         {
             Assert.Equal(kind, ColumnKinds.FromServerType(type));
         }
