@@ -381,8 +381,8 @@ namespace ResultsHistory
                     if (!(field is DataField df) || df.IsArray)
                     {
                         // Lists, maps and structs are left out; a column of that name seen earlier is dropped as well.
-                        dropped[field.Name] = field.SchemaType == SchemaType.List || (field is DataField d2 && d2.IsArray) ? "list"
-                            : field.SchemaType == SchemaType.Map ? "map" : "struct";
+                        dropped[field.Name] = field.SchemaType == Parquet.Schema.SchemaType.List || (field is DataField d2 && d2.IsArray) ? "list"
+                            : field.SchemaType == Parquet.Schema.SchemaType.Map ? "map" : "struct";
                         // Removing it from cols keeps the rule that a column is either loaded from
                         // every file or not at all.
                         if (byName.TryGetValue(field.Name, out OutCol earlier))
