@@ -137,11 +137,11 @@ namespace ResultsHistory.Tests
                 s.Cmd(0x100);
                 s.Cmd(0x201);
                 Assert.Contains("test: slow copy = True", s.Log);
-                s.Run(null, Ssms.Rows(300));
+                s.Run(null, Ssms.Rows(1000));
                 var done = s.Tabs[0];
                 Assert.Equal(CopyState.Loading, done.State);
                 Ssms.WaitFor(() => done.State == CopyState.Complete);
-                Assert.Equal(300, done.Rows.Count);
+                Assert.Equal(1000, done.Rows.Count);
 
                 // The next SQL Editor command stops it; cancelling (4, 5) does not.
                 s.Run(null, Ssms.Rows(10000));
