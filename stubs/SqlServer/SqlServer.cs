@@ -202,6 +202,7 @@ namespace SqlServerStandIn
             if (reader.FieldCount != t.Types.Length)
                 throw new InvalidOperationException("The given ColumnMapping does not match up with any column in the source or destination.");
             Touch();
+            var types = t.Types.Select(x => TypeRe.Match(x)).ToArray();   // each column's type, parsed once
             var rows = new List<DataRow>();
             var values = new object[reader.FieldCount];
             while (reader.Read())
@@ -213,12 +214,12 @@ namespace SqlServerStandIn
                     var v = values[i];
                     try
                     {
-                        row[i] = v == null || v is DBNull ? DBNull.Value : Convert(v, t.Types[i], t.Data.Columns[i].DataType);
+                        row[i] = v == null || v is DBNull ? DBNull.Value : Convert(v, types[i], t.Data.Columns[i].DataType);
                     }
                     catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException || ex is ArgumentException)
                     {
                         throw new InvalidOperationException(string.Format(Inv, "The given value '{0}' of type {1} from the data source cannot be converted to type {2} for Column {3} [{4}] Row {5}.",
-                            v, v.GetType().Name, TypeRe.Match(t.Types[i]).Groups[1].Value, i, t.Data.Columns[i].ColumnName, rows.Count + 1),
+                            v, v.GetType().Name, types[i].Groups[1].Value, i, t.Data.Columns[i].ColumnName, rows.Count + 1),
                             ex is ArgumentException ? ex : new InvalidCastException("Failed to convert parameter value from a " + v.GetType().Name + " to a " + t.Data.Columns[i].DataType.Name + ".", ex));
                     }
                 }
@@ -227,9 +228,8 @@ namespace SqlServerStandIn
             foreach (var row in rows) t.Data.Rows.Add(row);
         }
 
-        static object Convert(object v, string type, Type clr)
+        static object Convert(object v, Match m, Type clr)
         {
-            var m = TypeRe.Match(type);
             int.TryParse(m.Groups[2].Value, NumberStyles.None, Inv, out int n);
             if (clr == typeof(string) || clr == typeof(byte[]))
             {
@@ -252,7 +252,7 @@ namespace SqlServerStandIn
             }
             if (clr == typeof(Guid)) return v is Guid g ? g : new Guid(System.Convert.ToString(v, Inv));
             var converted = System.Convert.ChangeType(v, clr, Inv);
-            return type == "date" ? ((DateTime)converted).Date : converted;
+            return m.Value == "date" ? ((DateTime)converted).Date : converted;
         }
     }
 

@@ -18,7 +18,7 @@ namespace ResultsHistory.Tests
     /// <summary>The package loaded into the host stand-in, driven as a user drives SSMS.</summary>
     internal sealed class Ssms : IDisposable
     {
-        static readonly Guid CmdSet = new Guid("c3e5a7b9-2d4f-4a6c-8e1b-3f5d7c9e1a24");
+        public static readonly Guid CmdSet = new Guid("c3e5a7b9-2d4f-4a6c-8e1b-3f5d7c9e1a24");
         public const string SqlEditor = "{52692960-56BC-4989-B5D3-94C47A513E8D}";
         readonly StringWriter _out = new StringWriter();
         public readonly Shell Shell;
@@ -256,7 +256,7 @@ namespace ResultsHistory.Tests
                 s.Open("Query1.sql");
                 foreach (var id in new[] { 0x200, 0x201, 0x202, 0x203, 0x204, 0x205, 0x207, 0x209 })
                 {
-                    var c = Ssms.Ui(() => s.Shell.QueryCommand(new Guid("c3e5a7b9-2d4f-4a6c-8e1b-3f5d7c9e1a24"), id));
+                    var c = Ssms.Ui(() => s.Shell.QueryCommand(Ssms.CmdSet, id));
                     Assert.False(c.Supported || c.Enabled);
                 }
                 Assert.False(s.Cmd(0x201));
