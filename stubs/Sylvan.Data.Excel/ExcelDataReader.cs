@@ -1,10 +1,8 @@
-// Stands in for Sylvan.Data.Excel's ExcelDataReader (not served here): a DbDataReader over a workbook's
+// Stands in for Sylvan.Data.Excel's ExcelDataReader (not served here): a reader over a workbook's
 // sheets, rows numbered as in the sheet, every cell with its Excel type and number format. .xlsx, .xlsm
 // and .xls are read by the ExcelDataReader package; .xlsb by XlsbBook in this project.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -14,7 +12,7 @@ namespace Sylvan.Data.Excel
 {
     public enum ExcelWorkbookType { Unknown, ExcelXml, ExcelBinary, Excel }
 
-    public enum ExcelDataType { Null, Numeric, DateTime, String, Boolean, Error }
+    public enum ExcelDataType { Null, Numeric, DateTime, String, Boolean }
 
     public enum FormatKind { Number, Date, Time }
 
@@ -27,6 +25,7 @@ namespace Sylvan.Data.Excel
     public sealed class ExcelDataReaderOptions
     {
         public ExcelSchema Schema { get; set; } = ExcelSchema.NoHeaders;
+        /// <summary>Hidden rows are always read, as the import asks.</summary>
         public bool ReadHiddenRows { get; set; }
         public bool ReadHiddenWorksheets { get; set; }
     }
@@ -75,7 +74,6 @@ namespace Sylvan.Data.Excel
     internal sealed class Row
     {
         public int Number, Count, Width;
-        public bool Hidden;
         public object[] Values = new object[16];
         public ExcelFormat[] Formats = new ExcelFormat[16];
 
@@ -84,7 +82,6 @@ namespace Sylvan.Data.Excel
             Array.Clear(Values, 0, Width);
             Array.Clear(Formats, 0, Width);
             Count = Width = 0;
-            Hidden = false;
         }
 
         public void Set(int col, object value, ExcelFormat format)
@@ -139,7 +136,6 @@ namespace Sylvan.Data.Excel
             row.Clear();
             if (!_r.Read()) return false;
             row.Number = _r.Depth + 1;
-            row.Hidden = _r.RowHeight == 0;
             for (int c = 0; c < _r.FieldCount; c++)
             {
                 object v = _r.GetValue(c);
@@ -150,7 +146,6 @@ namespace Sylvan.Data.Excel
                     double d = ((DateTime)v).ToOADate();
                     v = d >= 1 && d < 61 ? d - 1 : d;
                 }
-                else if (v is TimeSpan) v = ((TimeSpan)v).TotalDays;
                 else if (v != null && !(v is string) && !(v is bool)) v = Convert.ToDouble(v, CultureInfo.InvariantCulture);
                 ExcelFormat f = null;
                 int id = v is double ? _r.GetNumberFormatIndex(c) : -1;
@@ -163,10 +158,9 @@ namespace Sylvan.Data.Excel
         public override void Dispose() => _r.Dispose();
     }
 
-    public sealed class ExcelDataReader : DbDataReader
+    public sealed class ExcelDataReader : IDisposable
     {
         readonly Book _book;
-        readonly ExcelDataReaderOptions _options;
         readonly List<string> _names;
         readonly Row _row = new Row();
         bool _closed;
@@ -174,7 +168,6 @@ namespace Sylvan.Data.Excel
         ExcelDataReader(Book book, ExcelDataReaderOptions options)
         {
             _book = book;
-            _options = options;
             _names = book.Sheets.Where((s, i) => options.ReadHiddenWorksheets || !book.Hidden[i]).ToList();
             if (_names.Count > 0) TryOpenWorksheet(_names[0]);
         }
@@ -209,12 +202,7 @@ namespace Sylvan.Data.Excel
             return true;
         }
 
-        public override bool Read()
-        {
-            while (_book.Next(_row))
-                if (_options.ReadHiddenRows || !_row.Hidden) return true;
-            return false;
-        }
+        public bool Read() => _book.Next(_row);
 
         /// <summary>The row's 1-based number in the sheet.</summary>
         public int RowNumber => _row.Number;
@@ -233,50 +221,20 @@ namespace Sylvan.Data.Excel
         /// <summary>A numeric cell's number format; null for other cells.</summary>
         public ExcelFormat GetFormat(int ordinal) => ordinal < _row.Count ? _row.Formats[ordinal] : null;
 
-        public override double GetDouble(int ordinal) => Convert.ToDouble(Cell(ordinal), CultureInfo.InvariantCulture);
+        public double GetDouble(int ordinal) => Convert.ToDouble(Cell(ordinal), CultureInfo.InvariantCulture);
         /// <summary>The date of a serial: Excel counts a 29 February 1900, so serials below 60 are a day later as OLE dates.</summary>
-        public override DateTime GetDateTime(int ordinal) => Cell(ordinal) is double d ? DateTime.FromOADate(d >= 0 && d < 60 ? d + 1 : d) : Convert.ToDateTime(Cell(ordinal), CultureInfo.InvariantCulture);
-        public override string GetString(int ordinal) => Convert.ToString(Cell(ordinal), CultureInfo.InvariantCulture);
-        public override bool GetBoolean(int ordinal) => Convert.ToBoolean(Cell(ordinal), CultureInfo.InvariantCulture);
-        public override object GetValue(int ordinal) => Cell(ordinal) ?? DBNull.Value;
-        public override bool IsDBNull(int ordinal) => Cell(ordinal) == null;
-        public override int FieldCount => _row.Count;
-        public override string GetName(int ordinal) => ordinal.ToString(CultureInfo.InvariantCulture);
-        public override int GetOrdinal(string name) => int.Parse(name, CultureInfo.InvariantCulture);
-        public override Type GetFieldType(int ordinal) => typeof(object);
-        public override string GetDataTypeName(int ordinal) => GetExcelDataType(ordinal).ToString();
-
-        public override int GetValues(object[] values)
+        public DateTime GetDateTime(int ordinal)
         {
-            int n = Math.Min(values.Length, FieldCount);
-            for (int i = 0; i < n; i++) values[i] = GetValue(i);
-            return n;
+            double d = (double)Cell(ordinal);
+            return DateTime.FromOADate(d >= 0 && d < 60 ? d + 1 : d);
         }
+        public string GetString(int ordinal) => Convert.ToString(Cell(ordinal), CultureInfo.InvariantCulture);
+        public bool GetBoolean(int ordinal) => Convert.ToBoolean(Cell(ordinal), CultureInfo.InvariantCulture);
 
-        public override object this[int ordinal] => GetValue(ordinal);
-        public override object this[string name] => GetValue(GetOrdinal(name));
-        public override byte GetByte(int ordinal) => Convert.ToByte(GetDouble(ordinal));
-        public override short GetInt16(int ordinal) => Convert.ToInt16(GetDouble(ordinal));
-        public override int GetInt32(int ordinal) => Convert.ToInt32(GetDouble(ordinal));
-        public override long GetInt64(int ordinal) => Convert.ToInt64(GetDouble(ordinal));
-        public override float GetFloat(int ordinal) => (float)GetDouble(ordinal);
-        public override decimal GetDecimal(int ordinal) => (decimal)GetDouble(ordinal);
-        public override char GetChar(int ordinal) => GetString(ordinal)[0];
-        public override Guid GetGuid(int ordinal) => Guid.Parse(GetString(ordinal));
-        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => throw new NotSupportedException();
-        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => throw new NotSupportedException();
-        public override bool NextResult() => false;
-        public override bool HasRows => true;
-        public override bool IsClosed => _closed;
-        public override int RecordsAffected => -1;
-        public override int Depth => 0;
-        public override IEnumerator GetEnumerator() => new DbEnumerator(this);
-
-        protected override void Dispose(bool disposing)
+        public void Dispose()
         {
-            if (disposing && !_closed) _book.Dispose();
+            if (!_closed) _book.Dispose();
             _closed = true;
-            base.Dispose(disposing);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Sylvan.Data.Excel
         readonly List<ExcelFormat> _xfs = new List<ExcelFormat>();     // the number format of each cell format
         Stream _sheet;
         int _last, _next;                                              // 1-based: the last row given; the next row header read, 0 for none
-        bool _nextHidden, _end, _1904;
+        bool _end, _1904;
 
         public XlsbBook(Stream stream)
         {
@@ -79,7 +79,6 @@ namespace Sylvan.Data.Excel
             if (_next == 0) return false;
             row.Number = ++_last;
             if (_last < _next) return true;   // a row the file leaves out: empty
-            row.Hidden = _nextHidden;
             _next = 0;
             Scan(row);
             return true;
@@ -92,10 +91,9 @@ namespace Sylvan.Data.Excel
             byte[] d;
             while (!_end && Record(_sheet, out type, out d))
             {
-                if (type == 0)   // BrtRowHdr: rw, ixfe, miyRw, flags (fDyZero: hidden)
+                if (type == 0)   // BrtRowHdr: rw, ixfe, miyRw, flags
                 {
                     _next = BitConverter.ToInt32(d, 0) + 1;
-                    _nextHidden = (d[11] & 0x10) != 0;
                     return;
                 }
                 if (type == 146) break;   // BrtEndSheetData

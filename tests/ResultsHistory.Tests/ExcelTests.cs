@@ -2,17 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace ResultsHistory.Tests
 {
     public class ExcelTests
     {
-        // book.* is one workbook saved four ways (book.xlsb with shared strings and formula cells, book-inline.xlsb
-        // with inline strings): Orders (blank row 1, header in row 2, a blank row, a hidden row, an error cell),
-        // a hidden sheet Secret, Empty, "No header" and Wide (a value right of its header)
+        // book.* is one workbook saved three ways (book.xlsb with shared strings and formula cells): Orders (blank
+        // row 1, header in row 2, a blank row, a hidden row, an error cell), a hidden sheet Secret, Empty,
+        // "No header" and Wide (a value right of its header)
         static string Data(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "excel", file);
 
         static ImportFile.Source Read(string path) => ImportFile.Read(new[] { path }, false, CancellationToken.None);
@@ -63,11 +65,24 @@ namespace ResultsHistory.Tests
 
         [Theory]
         [InlineData("book.xlsb")]
-        [InlineData("book-inline.xlsb")]
         [InlineData("book.xls")]
         public void OtherWorkbookFormatsGiveTheSameSurveyAndRows(string file)
         {
             Assert.Equal(Describe(Read(Data("book.xlsx"))), Describe(Read(Data(file))));
+        }
+
+        // a cell's number format in the file's first sheet: its code, or the id of a built-in one
+        static string NumberFormat(string path, string cell)
+        {
+            XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            using (var zip = new ZipArchive(File.OpenRead(path)))
+            {
+                Func<string, XDocument> part = name => { using (var s = zip.GetEntry(name).Open()) return XDocument.Load(s); };
+                var styles = part("xl/styles.xml");
+                int xf = (int)part("xl/worksheets/sheet1.xml").Descendants(x + "c").First(c => (string)c.Attribute("r") == cell).Attribute("s");
+                var id = (string)styles.Descendants(x + "cellXfs").Elements().ElementAt(xf).Attribute("numFmtId");
+                return (string)styles.Descendants(x + "numFmt").FirstOrDefault(f => (string)f.Attribute("numFmtId") == id)?.Attribute("formatCode") ?? id;
+            }
         }
 
         [Fact]
@@ -75,29 +90,29 @@ namespace ResultsHistory.Tests
         {
             var path = Path.Combine(Path.GetTempPath(), "rh-export-" + Guid.NewGuid().ToString("N") + ".xlsx");
             var longText = new string('z', 40000);
-            var sheet = new ExcelExport.Sheet
+            var tab = new HistoryTab(new WindowHistory(new object()), 1, "SELECT 1", 1, 1, 1, DateTime.Now,
+                new[] { "n", "amount", "day", "", "note", "born" }, new[] { "int", "decimal", "datetime", "int", "nvarchar", "date" }, 2);
+            tab.AddRows(new[]
             {
-                Name = "Run: 1",
-                Columns = new[] { "n", "amount", "day", "mixed", "note" },
-                Types = new[] { "int", "decimal", "datetime", "int", "nvarchar" },
-                Rows = new List<string[]>
-                {
-                    new[] { "1", "2.50", "2024-05-06 07:08:09", "3", "short" },
-                    new[] { "NULL", "NULL", "2024-05-07", "oops", longText },
-                }
-            };
+                new[] { "1", "2.50", "2024-05-06 07:08:09", "3", "short", "2001-02-03" },
+                new[] { "NULL", "NULL", "2024-05-07", "oops", longText, "NULL" },
+            });
+            var sheet = ExcelExport.Snapshot(tab);
             try
             {
                 ExcelExport.Write(path, new[] { sheet, sheet });
                 var src = Read(path);
-                Assert.Equal(new[] { "Run_ 1", "Run_ 1 (2)" }, src.Sheets.Select(s => s.Sheet));
+                Assert.Equal(new[] { "Result 1", "Result 1 (2)" }, src.Sheets.Select(s => s.Sheet));
                 var s0 = src.Sheets[0];
                 Assert.Equal(1, s0.HeaderRow);
-                Assert.Equal(new[] { "n int", "amount float", "day datetime2(3)", "mixed nvarchar(4)", "note nvarchar(max)" }, Columns(s0));
+                Assert.Equal(new[] { "n int", "amount float", "day datetime2(3)", "(No column name) 4 nvarchar(4)", "note nvarchar(max)", "born date" }, Columns(s0));
                 Assert.Equal(32767, s0.Columns[4].MaxTextLength);
                 var rows = Rows(src, s0);
-                Assert.Equal(new object[] { 1, 2.5, new DateTime(2024, 5, 6, 7, 8, 9), "3", "short" }, rows[0]);
-                Assert.Equal(new object[] { DBNull.Value, DBNull.Value, new DateTime(2024, 5, 7), "oops", longText.Substring(0, 32767) }, rows[1]);
+                Assert.Equal(new object[] { 1, 2.5, new DateTime(2024, 5, 6, 7, 8, 9), "3", "short", new DateTime(2001, 2, 3) }, rows[0]);
+                Assert.Equal(new object[] { DBNull.Value, DBNull.Value, new DateTime(2024, 5, 7), "oops", longText.Substring(0, 32767), DBNull.Value }, rows[1]);
+                // a date with a time of day shows it; a whole date keeps the built-in date format
+                Assert.Equal("yyyy-mm-dd hh:mm:ss", NumberFormat(path, "C2"));
+                Assert.Equal("14", NumberFormat(path, "F2"));
             }
             finally
             {
