@@ -1,5 +1,7 @@
 // Stands in for SQL Server and its SqlClient (a query window's connection and SqlBulkCopy): an in-memory
-// session holding its own #temp tables, answering the few statement shapes the temp-table import sends.
+// session holding its own #temp tables, answering the few statement shapes the temp-table import sends,
+// SELECT TOP (n) * (the statement the import dialog, src/ExcelImportWindow.cs, offers the user to read a
+// table back), and BEGIN TRAN and ROLLBACK (what a user types around a load with the start's sql action).
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -34,23 +36,17 @@ namespace SqlServerStandIn
 
         readonly Dictionary<string, Table> _tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
         readonly (Regex, Func<Match, object>)[] _statements;
-        readonly string _dataSource, _database;
         ConnectionState _state = ConnectionState.Open;
         int _tranCount, _options = 5496; // SSMS's default SET options; bit 2 is IMPLICIT_TRANSACTIONS
 
-        public SqlConnection(string dataSource = "localhost", string database = "master")
+        public SqlConnection()
         {
-            _dataSource = dataSource;
-            _database = database;
-            ConnectionString = "Data Source=" + dataSource + ";Initial Catalog=" + database;
             Regex S(string p) => new Regex(@"^\s*" + p + @"\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             _statements = new (Regex, Func<Match, object>)[]
             {
                 (S(@"SELECT\s+@@TRANCOUNT"), m => _tranCount),
                 (S(@"SELECT\s+@@OPTIONS"), m => _options),
                 (S(@"BEGIN\s+TRAN(?:SACTION)?"), m => Set(_tranCount + 1, _options)),
-                (S(@"COMMIT(?:\s+TRAN(?:SACTION)?)?"), m => _tranCount > 0 ? Set(_tranCount - 1, _options)
-                    : throw new SqlException("The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.")),
                 (S(@"ROLLBACK(?:\s+TRAN(?:SACTION)?)?"), m => _tranCount > 0 ? Set(0, _options)
                     : throw new SqlException("The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.")),
                 (S(@"SET\s+IMPLICIT_TRANSACTIONS\s+(ON|OFF)"), m => Set(_tranCount, m.Groups[1].Value.ToUpperInvariant() == "ON" ? _options | 2 : _options & ~2)),
@@ -69,10 +65,10 @@ namespace SqlServerStandIn
             };
         }
 
-        public override string ConnectionString { get; set; }
-        public override string Database => _database;
-        public override string DataSource => _dataSource;
-        public override string ServerVersion => "16.00.1000";
+        public override string ConnectionString { get => throw new NotSupportedException("The SQL Server stand-in has no connection string."); set => throw new NotSupportedException("The SQL Server stand-in has no connection string."); }
+        public override string Database => throw new NotSupportedException("The SQL Server stand-in names no database.");
+        public override string DataSource => throw new NotSupportedException("The SQL Server stand-in names no server.");
+        public override string ServerVersion => throw new NotSupportedException("The SQL Server stand-in has no server version.");
         public override ConnectionState State => _state;
         public override void Open() => _state = ConnectionState.Open;
 
@@ -181,7 +177,7 @@ namespace SqlServerStandIn
                 case "bigint": clr = typeof(long); valid = size == ""; break;
                 case "real": clr = typeof(float); valid = size == ""; break;
                 case "float": clr = typeof(double); valid = size == ""; break;
-                case "decimal": case "numeric": clr = typeof(decimal); valid = size != "max" && (size == "" || n >= 1 && n <= 38 && scale <= n); break;
+                case "decimal": clr = typeof(decimal); valid = size != "max" && (size == "" || n >= 1 && n <= 38 && scale <= n); break;
                 case "date": clr = typeof(DateTime); valid = size == ""; break;
                 case "datetime2": clr = typeof(DateTime); valid = size != "max" && ok(0, 7); break;
                 case "time": clr = typeof(TimeSpan); valid = size != "max" && ok(0, 7); break;
@@ -231,6 +227,9 @@ namespace SqlServerStandIn
         static object Convert(object v, Match m, Type clr)
         {
             int.TryParse(m.Groups[2].Value, NumberStyles.None, Inv, out int n);
+            // datetime2(p) and time(p) keep p fractional digits (7 when none), rounded half up as SQL Server rounds;
+            // a time rounded up to 24:00 wraps to 00:00
+            long round(long ticks) { long unit = (long)Math.Pow(10, 7 - (m.Groups[2].Success ? n : 7)); return (ticks + unit / 2) / unit * unit; }
             if (clr == typeof(string) || clr == typeof(byte[]))
             {
                 object value = clr == typeof(string) ? System.Convert.ToString(v, Inv) : (object)(byte[])v;
@@ -248,11 +247,11 @@ namespace SqlServerStandIn
             if (clr == typeof(TimeSpan))
             {
                 var ts = v is TimeSpan x ? x : TimeSpan.Parse(System.Convert.ToString(v, Inv), Inv);
-                return ts >= TimeSpan.Zero && ts < TimeSpan.FromDays(1) ? ts : throw new OverflowException("SqlDbType.Time overflow. Value '" + ts + "' is out of range. Must be between 00:00:00.0000000 and 23:59:59.9999999.");
+                return ts >= TimeSpan.Zero && ts < TimeSpan.FromDays(1) ? new TimeSpan(round(ts.Ticks) % TimeSpan.TicksPerDay) : throw new OverflowException("SqlDbType.Time overflow. Value '" + ts + "' is out of range. Must be between 00:00:00.0000000 and 23:59:59.9999999.");
             }
             if (clr == typeof(Guid)) return v is Guid g ? g : new Guid(System.Convert.ToString(v, Inv));
             var converted = System.Convert.ChangeType(v, clr, Inv);
-            return m.Value == "date" ? ((DateTime)converted).Date : converted;
+            return m.Value == "date" ? ((DateTime)converted).Date : converted is DateTime dt ? dt.AddTicks(round(dt.Ticks) - dt.Ticks) : converted;
         }
     }
 
@@ -267,8 +266,8 @@ namespace SqlServerStandIn
         protected override DbTransaction DbTransaction { get; set; }
         protected override DbParameterCollection DbParameterCollection => throw new NotSupportedException("The SQL Server stand-in takes no parameters.");
         protected override DbParameter CreateDbParameter() => throw new NotSupportedException("The SQL Server stand-in takes no parameters.");
-        public override void Cancel() { }
-        public override void Prepare() { }
+        public override void Cancel() => throw new NotSupportedException("The SQL Server stand-in does not cancel commands.");
+        public override void Prepare() => throw new NotSupportedException("The SQL Server stand-in does not prepare commands.");
 
         DataTable Run()
         {

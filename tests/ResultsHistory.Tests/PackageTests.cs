@@ -238,8 +238,10 @@ namespace ResultsHistory.Tests
                 s.Cmd(0x207, csv);
                 Assert.Contains("#rh_people: Created, 2 rows", s.Log);
                 var cmd = ((SqlScriptEditorControl)w.Editor).Connection.CreateCommand();
-                cmd.CommandText = "SELECT COUNT_BIG(*) FROM [#rh_people]";
-                Assert.Equal(2L, cmd.ExecuteScalar());
+                cmd.CommandText = "SELECT TOP (1) * FROM [#rh_people]";
+                var r = cmd.ExecuteReader();
+                Assert.True(r.Read());
+                Assert.Equal(new object[] { "Ana", new DateTime(1990, 4, 12) }, new[] { r[0], r[1] });
 
                 // Loading again without replace is refused before anything is sent.
                 s.Cmd(0x207, csv);

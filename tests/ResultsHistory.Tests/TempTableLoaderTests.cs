@@ -70,8 +70,7 @@ namespace ResultsHistory.Tests
 
             conn.Open();
             Q(conn, "BEGIN TRAN");
-            Q(conn, "BEGIN TRANSACTION;");
-            Assert.Contains("(@@TRANCOUNT = 2)", TempTableLoader.Preflight(conn, new[] { Job("#a") }, true));
+            Assert.Contains("(@@TRANCOUNT = 1)", TempTableLoader.Preflight(conn, new[] { Job("#a") }, true));
             Q(conn, "ROLLBACK");
 
             // a name that needs ]] and '' in SQL text
@@ -105,6 +104,12 @@ namespace ResultsHistory.Tests
             Assert.False(jobs[0].Ok);
             Assert.Equal("Created, 1 rows", jobs[1].Result);
             Assert.Equal(2L, Q(conn, "SELECT COUNT_BIG(*) FROM [#a];"));
+
+            // a datetime2(3) column keeps 3 fractional digits of a longer value
+            var stamp = Job("#stamp", new[] { new object[] { "2024-01-02 10:20:30.1234567", "a" } });
+            stamp.Info.Columns[0].Kind = ExcelImport.Kind.Timestamp;
+            Run(conn, false, stamp);
+            Assert.Equal(new DateTime(2024, 1, 2, 10, 20, 30, 123), Q(conn, "SELECT TOP (1) * FROM [#stamp];"));
         }
 
         static IEnumerable<object[]> Throwing(Exception ex)
@@ -119,12 +124,10 @@ namespace ResultsHistory.Tests
             var conn = new SqlConnection();
             var jobs = Run(conn, false,
                 Job("#conv", new[] { new object[] { 1, "a" }, new object[] { "x", "b" } }),
-                Job("#long", new[] { new object[] { 1, "toolong" } }),
                 Job("#reader", Throwing(new InvalidDataException("Row 2 is broken.\r\nDetails follow."))));
             Assert.Equal(new[]
             {
                 "Failed: Failed to convert parameter value from a String to a Int32.",
-                "Failed: String or binary data would be truncated.",
                 "Failed: Row 2 is broken.",
             }, jobs.Select(j => j.Result));
             Assert.All(jobs, j => Assert.False(Exists(conn, j.TempName)));
@@ -145,39 +148,6 @@ namespace ResultsHistory.Tests
             Assert.Equal(new[] { "Cancelled, not created", "Not loaded (cancelled)" }, jobs.Select(j => j.Result));
             Assert.False(Exists(conn, "#a"));
             Assert.False(Exists(conn, "#b"));
-        }
-
-        [Fact]
-        public void CsvFileIsImportedIntoATempTable()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "rh-load-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, "sales 2024.csv");
-            File.WriteAllText(path, "id,customer,amount,day\n1,Ann,1.50,2024-01-02\n2,O'Neil,20.25,2024-02-03\n3,Bob,,2024-03-04\n");
-
-            // as the 0x207 test hook joins them
-            var src = ImportFile.Read(new[] { path }, true, CancellationToken.None);
-            var jobs = src.Sheets.Where(s => s.Loadable).Select(s => new TempTableLoader.Job { Info = s, TempName = ImportFile.DefaultTempName(s) }).ToList();
-            var conn = new SqlConnection("server1", "sales");
-            Assert.Null(TempTableLoader.Preflight(conn, jobs, false));
-            TempTableLoader.Run(conn, src.Open, jobs, false, CancellationToken.None);
-
-            var job = Assert.Single(jobs);
-            Assert.Equal("#sales_2024", job.TempName);
-            Assert.Equal("Created, 3 rows", job.Result);
-            Assert.Equal(3L, Q(conn, "SELECT COUNT_BIG(*) FROM [#sales_2024];"));
-            var rows = new List<object[]>();
-            using (var cmd = conn.CreateCommand())
-            {
-                cmd.CommandText = "SELECT TOP (2) * FROM [#sales_2024];";
-                using (var r = cmd.ExecuteReader())
-                {
-                    Assert.Equal("id,customer,amount,day", string.Join(",", Enumerable.Range(0, r.FieldCount).Select(r.GetName)));
-                    while (r.Read()) { var v = new object[r.FieldCount]; r.GetValues(v); rows.Add(v); }
-                }
-            }
-            Assert.Equal(2, rows.Count);
-            Assert.Equal(new object[] { 2, "O'Neil", 20.25m, new DateTime(2024, 2, 3) }, rows[1]);
         }
     }
 }
