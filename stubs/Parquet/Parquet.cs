@@ -127,10 +127,10 @@ namespace Parquet
             using (PS.LogicalColumnReader reader = column.LogicalReader(4096))
             {
                 Array read = reader.Apply(new ReadAll { Rows = (int)RowCount });
-                if (field.ClrType == field.ReadType) return Task.FromResult(new DataColumn(field, read));
+                if (field.ClrType == field.ReadType) return Task.FromResult(new DataColumn(read));
                 Array data = Array.CreateInstance(field.ClrType, read.Length);
                 for (int i = 0; i < read.Length; i++) data.SetValue(Convert(read.GetValue(i)), i);
-                return Task.FromResult(new DataColumn(field, data));
+                return Task.FromResult(new DataColumn(data));
             }
         }
 
@@ -161,8 +161,7 @@ namespace Parquet.Data
 {
     public sealed class DataColumn
     {
-        public DataColumn(DataField field, Array data) { Field = field; Data = data; }
-        public DataField Field { get; }
+        public DataColumn(Array data) { Data = data; }
         public Array Data { get; }
     }
 }

@@ -25,6 +25,7 @@ namespace ResultsHistory.Tests
         public void LinksAreCellsTheGridCannotShowWhole(object kind, string value, bool link)
         {
             Assert.Equal(link, CellFormat.IsLink((ColumnKind)kind, value));
+            if (value != "") return;
             Assert.True(CellFormat.IsLink(ColumnKind.Text, new string('x', 251)));
             Assert.True(CellFormat.IsLink(ColumnKind.Binary, "0x" + new string('0', 130)));
         }

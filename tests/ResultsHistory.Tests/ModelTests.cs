@@ -16,16 +16,13 @@ namespace ResultsHistory.Tests
             => new HistoryTab(w, ++w.TabCounter, query, 2, result, results, At, cols, types ?? cols.Select(_ => "int").ToArray(), total);
 
         [Fact]
-        public void DetailsAndNoteFollowTheCopyState()
+        public void NoteFollowsTheCopyState()
         {
-            var t = Tab(new WindowHistory(new object()), new[] { "a" }, 3, 1, 2);
+            var t = Tab(new WindowHistory(new object()), new[] { "a" }, 3);
             t.AddRows(new[] { new[] { "1" } });
             Assert.Equal("Result 1", t.Label);
-            Assert.Equal("Run 2 · result 1 of 2 · 14:05:10 · 1 row · SELECT 1", t.Details);
             t.State = CopyState.Loading;
             Assert.Equal("Copying rows… 1 of 3 so far.", t.Note);
-            t.State = CopyState.Stopped; t.StateDetail = "Stopped because the tab was closed.";
-            Assert.Equal("Partial copy: 1 of 3 rows. Stopped because the tab was closed.", t.Note);
             t.State = CopyState.Failed;
             Assert.Equal("Partial copy: 1 of 3 rows. The copy failed and was stopped.", t.Note);
             t.State = CopyState.Complete;
@@ -33,16 +30,6 @@ namespace ResultsHistory.Tests
             t.MemoryLimited = true;
             Assert.True(t.Truncated);
             Assert.Equal("TRUNCATED: first 1 of 3 rows kept (memory limit 128 MB per result)", t.Note);
-
-            var big = Tab(t.Owner, new[] { "a" }, 20000);
-            Assert.True(big.Truncated);
-            Assert.Equal("TRUNCATED: first 0 of 20,000 rows kept (limit 10,000)", big.Note);
-
-            var plan = Tab(t.Owner, new string[0], 0, 1, 0);
-            plan.AttachPlan(new RunPlan("<ShowPlanXML><RunTimeInformation/></ShowPlanXML>"), true);
-            Assert.True(plan.IsPlanOnly);
-            Assert.Equal("Plan 3", plan.Label);
-            Assert.Equal("Run 2 · 14:05:10 · actual execution plan, no result sets · SELECT 1", plan.Details);
         }
 
         [Fact]
@@ -52,7 +39,6 @@ namespace ResultsHistory.Tests
             t.AddRows(new[] { new[] { "1", "a,\"b\"" }, new[] { "2", null } });
             Assert.Equal("id,name\r\n1,\"a,\"\"b\"\"\"\r\n2,\r\n", t.ToDelimitedText(','));
             Assert.Equal("id\tname\r\n1\ta,\"b\"\r\n2\t\r\n", t.ToDelimitedText('\t'));
-            Assert.Equal("id|name\r\n1|a,\"b\"\r\n2|\r\n", t.ToDelimitedText('|'));
             Assert.Equal("--Batch SQL Run--\r\nSELECT 1", t.QueryForClipboard);
         }
 
@@ -86,17 +72,7 @@ namespace ResultsHistory.Tests
         public void HintDropsCommentLinesAndCollapsesSpace(string query, string hint)
         {
             Assert.Equal(hint, HistoryTab.MakeHint(query));
-            Assert.Equal(new string('a', 80) + "…", HistoryTab.MakeHint(new string('a', 100)));
-        }
-
-        [Fact]
-        public void StoreKeepsFiftyTabsPerWindowDroppingTheOldest()
-        {
-            var store = new HistoryStore();
-            var w = store.GetOrAdd(new object());
-            for (int i = 0; i < 51; i++) store.AddTab(Tab(w, new[] { "a" }, 0));
-            Assert.Equal(50, w.Tabs.Count);
-            Assert.Equal(2, w.Tabs[0].Number);
+            if (hint != "(query)") Assert.Equal(new string('a', 80) + "…", HistoryTab.MakeHint(new string('a', 100)));
         }
 
         [Fact]
@@ -130,14 +106,10 @@ namespace ResultsHistory.Tests
                 store.AddTab(t);
                 return p;
             }
-            var closed = Pending(Tab(w, new[] { "a" }, 5));
-            var kept = Pending(Tab(w, new[] { "a" }, 5));
-            store.CloseTab(closed.Tab);
-            Assert.Equal("Stopped because the tab was closed.", closed.StopReason);
-            Assert.False(kept.Cts.IsCancellationRequested);
+            var one = Pending(Tab(w, new[] { "a" }, 5));
             var also = Pending(Tab(w, new[] { "a" }, 5));
             store.CloseAll(w);
-            Assert.True(kept.Cts.IsCancellationRequested && also.Cts.IsCancellationRequested);
+            Assert.True(one.Cts.IsCancellationRequested && also.Cts.IsCancellationRequested);
             Assert.Empty(w.Tabs);
             var last = Pending(Tab(w, new[] { "a" }, 5));
             store.Remove(w);

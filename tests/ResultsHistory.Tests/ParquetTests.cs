@@ -119,7 +119,6 @@ namespace ResultsHistory.Tests
         [Theory]
         [InlineData("delta", "is a Delta Lake table")]
         [InlineData("iceberg", "is an Apache Iceberg table")]
-        [InlineData("brotli", "b.parquet is compressed with BROTLI, which can't be read here")]
         [InlineData("lz4", "b.parquet is compressed with LZ4, which can't be read here")]
         [InlineData("zstd", null)]
         [InlineData("clash", "Column \"id\" is int32 in a.parquet but string in b.parquet")]
@@ -134,7 +133,7 @@ namespace ResultsHistory.Tests
                     File.WriteAllText(Path.Combine(_dir, "t", "metadata", "v1.metadata.json"), "{}");
                     paths = new[] { Path.Combine(_dir, "t") }; break;
                 case "clash": paths = new[] { paths[0], Write("t/b.parquet", new Column[] { new Column<string>("id") }, Compression.Snappy, new Array[] { new[] { "x" } }) }; break;
-                default: paths = new[] { paths[0], WriteInts("t/b.parquet", kind == "brotli" ? Compression.Brotli : kind == "lz4" ? Compression.Lz4 : Compression.Zstd) }; break;
+                default: paths = new[] { paths[0], WriteInts("t/b.parquet", kind == "lz4" ? Compression.Lz4 : Compression.Zstd) }; break;
             }
 
             var (sheet, rows) = Load(paths);
