@@ -66,8 +66,9 @@ namespace SqlServerStandIn
         }
 
         public override string ConnectionString { get => throw new NotSupportedException("The SQL Server stand-in has no connection string."); set => throw new NotSupportedException("The SQL Server stand-in has no connection string."); }
-        public override string Database => throw new NotSupportedException("The SQL Server stand-in names no database.");
-        public override string DataSource => throw new NotSupportedException("The SQL Server stand-in names no server.");
+        // the import dialog names the session's server and database
+        public override string Database => "master";
+        public override string DataSource => "localhost";
         public override string ServerVersion => throw new NotSupportedException("The SQL Server stand-in has no server version.");
         public override ConnectionState State => _state;
         public override void Open() => _state = ConnectionState.Open;
