@@ -40,7 +40,6 @@ namespace HostShell
         /// <summary>Where the package's output pane and the host's own notes go.</summary>
         public TextWriter Out { get; }
         public List<string> InfoBars { get; } = new List<string>();
-        public List<string> ActivityLog { get; } = new List<string>();
         public AsyncPackage Package { get; private set; }
         public QueryWindow Current { get; private set; }
         public IReadOnlyList<QueryWindow> Windows => _windows;
@@ -51,13 +50,14 @@ namespace HostShell
             var ui = UiThread.Instance;
             var pane = ComStub.Create<IVsOutputWindowPane>((n, a) =>
             {
-                if (n == "OutputStringThreadSafe" || n == "OutputString") Out.Write(((string)a[0]).Replace("\r\n", "\n"));
+                if (n == "OutputStringThreadSafe") Out.Write(((string)a[0]).Replace("\r\n", "\n"));
                 return ComStub.Default;
             });
             Add<SVsOutputWindow>(ComStub.Create<IVsOutputWindow>((n, a) => { if (n == "GetPane") a[1] = pane; return ComStub.Default; }));
             Add<SVsShellMonitorSelection>(ComStub.Create<IVsMonitorSelection>((n, a) =>
             {
                 if (n == "AdviseSelectionEvents") { _selectionSink = (IVsSelectionEvents)a[0]; a[1] = 1u; }
+                else if (n == "UnadviseSelectionEvents") _selectionSink = null;
                 else if (n == "GetCurrentElementValue")
                 {
                     if ((uint)a[0] != (uint)VSConstants.VSSELELEMID.SEID_DocumentFrame || Current == null) return VSConstants.E_FAIL;
@@ -68,6 +68,7 @@ namespace HostShell
             Add<SVsRunningDocumentTable>(ComStub.Create<IVsRunningDocumentTable>((n, a) =>
             {
                 if (n == "AdviseRunningDocTableEvents") { _rdtSink = (IVsRunningDocTableEvents)a[0]; a[1] = 1u; }
+                else if (n == "UnadviseRunningDocTableEvents") _rdtSink = null;
                 return ComStub.Default;
             }));
             Add<SVsUIShell>(ComStub.Create<IVsUIShell>((n, a) =>
@@ -104,7 +105,7 @@ namespace HostShell
                 n == "CreateInfoBar" ? ComStub.Create<IVsInfoBarUIElement>(null, InfoBarText(a[0] as IVsInfoBar)) : ComStub.Default));
             Add<SVsActivityLog>(ComStub.Create<IVsActivityLog>((n, a) =>
             {
-                if (n.StartsWith("LogEntry")) ActivityLog.Add(a[1] + ": " + a[2]);
+                if (n.StartsWith("LogEntry")) Out.WriteLine("[host] activity log: " + a[1] + ": " + a[2]);
                 return ComStub.Default;
             }));
             Add<SVsTaskSchedulerService>(ComStub.Create<IVsTaskSchedulerService>((n, a) =>
@@ -112,9 +113,8 @@ namespace HostShell
                 switch (n)
                 {
                     case "GetAsyncTaskContext": return ui.JoinableTaskContext;
-                    // The UI run contexts: send, background priority, idle, normal priority.
-                    case "GetTaskScheduler": return new uint[] { 1, 2, 3, 6 }.Contains((uint)a[0]) ? ui.Scheduler : TaskScheduler.Default;
-                    case "CreateTaskCompletionSource": case "CreateTaskCompletionSourceEx": return CompletionSource();
+                    case "GetTaskScheduler": return Scheduler((uint)a[0]);
+                    case "CreateTaskCompletionSource": return CompletionSource();
                     default: return ComStub.Default;
                 }
             }));
@@ -122,6 +122,9 @@ namespace HostShell
         }
 
         private void Add<TService>(object service) => _services[typeof(TService).GUID] = service;
+
+        // The UI run contexts: send, background priority, idle, normal priority.
+        private static TaskScheduler Scheduler(uint context) => new uint[] { 1, 2, 3, 6 }.Contains(context) ? UiThread.Instance.Scheduler : TaskScheduler.Default;
 
         private static string InfoBarText(IVsInfoBar model)
         {
@@ -153,8 +156,6 @@ namespace HostShell
                 {
                     case "get_Task": return task;
                     case "SetResult": tcs.TrySetResult(a[0]); break;
-                    case "SetCanceled": tcs.TrySetCanceled(); break;
-                    case "SetFaulted": tcs.TrySetException(Marshal.GetExceptionForHR((int)a[0])); break;
                 }
                 return ComStub.Default;
             });
@@ -167,13 +168,10 @@ namespace HostShell
             {
                 case "get_IsCompleted": return t.IsCompleted;
                 case "get_IsFaulted": return t.IsFaulted;
-                case "get_IsCanceled": return t.IsCanceled;
                 case "GetResult": return t.GetAwaiter().GetResult();
-                case "Wait": t.Wait(); break;
-                case "WaitEx": return t.Wait((int)a[0]);
+                case "ContinueWith": return VsTask(t.ContinueWith(_ => { ((IVsTaskBody)a[1]).DoWork(null, 1, new[] { VsTask(t) }, out var r); return r; }, Scheduler((uint)a[0])));
                 default: return ComStub.Default;
             }
-            return ComStub.Default;
         }, t);
 
         // ---- the site ----
@@ -189,8 +187,7 @@ namespace HostShell
         public object GetService(Type serviceType) => _services.TryGetValue(serviceType.GUID, out var s) ? s : null;
         public Task<object> GetServiceAsync(Type serviceType) => Task.FromResult(GetService(serviceType));
         public Task<object> GetServiceAsync(Type serviceType, bool swallowExceptions) => GetServiceAsync(serviceType);
-        public IVsTask QueryServiceAsync(ref Guid guidService)
-            => VsTask(Task.FromResult(_services.TryGetValue(guidService, out var s) ? s : null));
+        public IVsTask QueryServiceAsync(ref Guid guidService) => throw new NotImplementedException();
 
         // ---- what VS does ----
 

@@ -1,6 +1,7 @@
 // Stands in for VS's private Microsoft.Internal.VisualStudio.Interop: the types that the VS SDK's
 // DialogPage, UIContext and BulkFileOperation name, so that Mono can compile those methods. The host
-// offers none of these services, so the SDK finds them absent and goes on without them.
+// offers none of these services, so DialogPage fails to load the options page's settings and logs
+// that in the activity log; the page keeps its defaults.
 using System;
 using Microsoft.VisualStudio.Shell.Interop;
 
