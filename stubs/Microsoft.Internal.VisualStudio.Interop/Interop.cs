@@ -1,22 +1,15 @@
 // Stands in for VS's private Microsoft.Internal.VisualStudio.Interop: the types that the VS SDK's
-// DialogPage, UIContext and BulkFileOperation name, so that Mono can compile those methods. The host
-// offers none of these services, so DialogPage fails to load the options page's settings and logs
-// that in the activity log; the page keeps its defaults.
+// DialogPage and UIContext name, so that Mono can compile those methods. The host offers none of
+// these services, so DialogPage fails to load the options page's settings and logs that in the
+// activity log; the page keeps its defaults.
 using System;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Microsoft.Internal.VisualStudio.Shell.Interop
 {
     public interface SVsUnifiedSettingsManager { }
-    public interface SVsUnifiedSettingsMetadata { }
-    public interface SVsFeatureFlags { }
-    public interface IVsFeatureFlags { bool IsFeatureEnabled(string name, bool defaultValue); }
     public interface IVsProfileLazyImportControl { void CompletePendingLazyImportsForLoadedPackages(); }
     public struct ContextStateInfo { public UIContextState State; }
     public delegate void UnderLockCallback(ContextStateInfo[] uiContextInfo);
     public interface IVsUIContextManagerPrivate { void InvokeCallbackUnderLock(Guid[] contexts, UnderLockCallback callback); }
-    public interface IVsProjectDefinitionInSolution { }
-    public interface IVsSolutionBatch { }
-    public interface IVsSolutionReloadBatch2 { }
-    public interface IVsSolutionReloadBatchHandler2 { }
 }
