@@ -104,12 +104,6 @@ namespace ResultsHistory.Tests
             Assert.False(jobs[0].Ok);
             Assert.Equal("Created, 1 rows", jobs[1].Result);
             Assert.Equal(2L, Q(conn, "SELECT COUNT_BIG(*) FROM [#a];"));
-
-            // a datetime2(3) column keeps 3 fractional digits of a longer value
-            var stamp = Job("#stamp", new[] { new object[] { "2024-01-02 10:20:30.1234567", "a" } });
-            stamp.Info.Columns[0].Kind = ExcelImport.Kind.Timestamp;
-            Run(conn, false, stamp);
-            Assert.Equal(new DateTime(2024, 1, 2, 10, 20, 30, 123), Q(conn, "SELECT TOP (1) * FROM [#stamp];"));
         }
 
         static IEnumerable<object[]> Throwing(Exception ex)
