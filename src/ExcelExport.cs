@@ -63,10 +63,10 @@ namespace ResultsHistory
         {
             var bad = new[] { '[', ']', ':', '*', '?', '/', '\\' };
             // Excel also rejects a name that begins or ends with an apostrophe, so apostrophes are
-            // trimmed after the substitution.
+            // trimmed after the substitution, and again after the cut to 31.
             var baseName = new string((name ?? "Sheet").Select(c => bad.Contains(c) ? '_' : c).ToArray()).Trim('\'');
             if (baseName.Length == 0) baseName = "Sheet";
-            if (baseName.Length > 31) baseName = baseName.Substring(0, 31);
+            if (baseName.Length > 31) baseName = baseName.Substring(0, 31).TrimEnd('\'');
             var candidate = baseName;
             for (int n = 2; !used.Add(candidate); n++)
             {

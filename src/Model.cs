@@ -296,8 +296,8 @@ namespace ResultsHistory
         {
             if (w == null) { return; }
             // In-flight copies are cancelled before the tabs are cleared, so no copy keeps feeding
-            // a tab that is gone.
-            foreach (HistoryTab t in w.Tabs) { if (t.Pending != null) { CancelPending?.Invoke(t); } }
+            // a tab that is gone. A snapshot is iterated, so CancelPending may change the tab list.
+            foreach (HistoryTab t in w.Tabs.ToList()) { if (t.Pending != null) { CancelPending?.Invoke(t); } }
             w.Tabs.Clear();
             _windows.Remove(w.Editor);
             Raise(w);

@@ -301,7 +301,9 @@ namespace ResultsHistory
             List<string> files;
             if (paths.Count == 1 && Directory.Exists(paths[0]))
             {
-                root = Path.GetFullPath(paths[0]).TrimEnd('\\', '/');
+                root = Path.GetFullPath(paths[0]);
+                // A drive root keeps its separator, since "C:" alone means C:'s current folder.
+                if (root.Length > Path.GetPathRoot(root).Length) root = root.TrimEnd('\\', '/');
                 string name = Path.GetFileName(root);
                 // A drive root has no folder name, so the whole path is shown instead.
                 info.Sheet = name.Length > 0 ? name + "\\" : root;

@@ -236,6 +236,7 @@ namespace ResultsHistory
             catch (System.Exception ex)
             {
                 _starting = null;   // allow a retry rather than caching the failure
+                StopBrowser("start failed");   // a retry must not add a second control over the first
                 Log.Error("PlanViewer.Start", ex);
                 _status.Text = "The plan viewer could not start: " + ex.Message +
                                "\n\nIt needs the Microsoft Edge WebView2 Runtime, which Windows 11 " +
@@ -266,14 +267,16 @@ namespace ResultsHistory
             options.IsInPrivateModeEnabled = true;
             options.ProfileName = "PlanViewer";
 
-            _web = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.Transparent };
+            var web = _web = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.Transparent };
 
             // Attach before awaiting so the control is parented to the tool window.
-            _root.Children.Add(_web);
+            _root.Children.Add(web);
 
-            await _web.EnsureCoreWebView2Async(env, options);
+            await web.EnsureCoreWebView2Async(env, options);
+            // A window closed during the await has already stopped this browser.
+            if (_web != web) return;
 
-            var wv = _web.CoreWebView2;
+            var wv = web.CoreWebView2;
             wv.Settings.AreDefaultContextMenusEnabled = false;
             wv.Settings.IsStatusBarEnabled = false;
             // DevTools are available only when the package exists and TestHooks is set.
