@@ -163,7 +163,7 @@ namespace ResultsHistory
                 int attempt = 2;
                 // The match is case-insensitive, so headers "Id" and "id" become "Id" and "id_2".
                 // A column with no name in the third position becomes "column_3".
-                while (!taken.Add(nm)) { nm = (raw != null && raw.Length > 120 ? raw.Substring(0, 120) : raw ?? "column_" + (c + 1)) + "_" + attempt; attempt++; }
+                while (!taken.Add(nm)) { nm = ExcelImport.Truncate(raw ?? "column_" + (c + 1), 120) + "_" + attempt; attempt++; }
 
                 var col = new ExcelImport.Column
                 {

@@ -623,7 +623,7 @@ namespace ResultsHistory
             return letters;
         }
 
-        private static string Truncate(string s, int max) => s.Length <= max ? s : s.Substring(0, Math.Max(0, max));
+        internal static string Truncate(string s, int max) => s.Length <= max ? s : s.Substring(0, Math.Max(0, max));
 
         public static string FirstLine(string text)
         {
