@@ -187,7 +187,7 @@ namespace ResultsHistory
             {
                 _consecutiveFailures++;
                 Log.Error($"capture failed ({_consecutiveFailures} in a row)", ex);
-                if (_consecutiveFailures >= 3) _pkg.SelfDisable($"Results History turned itself off after {_consecutiveFailures} capture failures in a row. SSMS is not affected. Restart SSMS to try again.");
+                if (_consecutiveFailures >= Limits.MaxConsecutiveFailures) _pkg.SelfDisable($"Results History turned itself off after {_consecutiveFailures} capture failures in a row. SSMS is not affected. Restart SSMS to try again.");
             }
         }
 
@@ -198,9 +198,9 @@ namespace ResultsHistory
             try { xml = PlanSource.TryGetPlanXml(w.Editor, out _); }
             catch (Exception ex) { Log.Error("reading the execution plan", ex); return null; }
             if (xml == null) return null;
-            // A .NET string holds 2 bytes per character, so this 67108864-byte limit allows
-            // 33,554,432 characters. The long cast keeps the doubling from overflowing.
-            if ((long)xml.Length * 2 > 67108864L) { Log.Info($"window {w.Id}: execution plan of {xml.Length:N0} characters is over the limit; not kept"); return null; }
+            // A .NET string holds 2 bytes per character, so the 64 MiB limit allows 33,554,432
+            // characters. The long cast keeps the doubling from overflowing.
+            if ((long)xml.Length * 2 > Limits.MaxPlanBytes) { Log.Info($"window {w.Id}: execution plan of {xml.Length:N0} characters is over the limit; not kept"); return null; }
             return new RunPlan(xml);
         }
 
@@ -242,7 +242,7 @@ namespace ResultsHistory
             var sw = Stopwatch.StartNew();
             // A budget of 0 reads nothing on the UI thread, so every row goes through the
             // background copy.
-            var budgetMs = TestSlowCopy ? 0 : 100;
+            var budgetMs = TestSlowCopy ? 0 : Limits.SyncCopyBudgetMs;
             for (var ri = 0; ri < n; ri++)
             {
                 var view = _internals.GetResultSet(list[ri]);
@@ -254,17 +254,16 @@ namespace ResultsHistory
                 // set.
                 tab.AttachPlan(plan, ri == 0);
                 // At most 10,000 rows are kept per result set, however many the run returned.
-                var readable = Math.Min(total, 10000L);
+                var readable = Math.Min(total, Limits.MaxRowsPerResultSet);
                 if (readable > 0)
                 {
                     // A missing view throws, which OnCompleted counts as a capture failure.
                     var own = _internals.OpenOwnView(view) ?? throw new InvalidOperationException("result storage not available");
                     var rows = new List<string[]>();
-                    // Bytes continue from the tab's own estimate, and 134217728 is a 128 MiB cap
-                    // per tab. The row that would cross it is not kept, and the tab is marked
-                    // memory limited.
+                    // Bytes continue from the tab's own estimate, capped at 128 MiB per tab. The row
+                    // that would cross the cap is not kept, and the tab is marked memory limited.
                     long i = 0, bytes = tab.EstimatedBytes; var memoryLimited = false;
-                    try { while (i < readable && sw.ElapsedMilliseconds < budgetMs) { var row = ReadRow(own, i++, dataCols); bytes += HistoryTab.RowBytes(row); if (bytes > 134217728L) { memoryLimited = true; break; } rows.Add(row); } }
+                    try { while (i < readable && sw.ElapsedMilliseconds < budgetMs) { var row = ReadRow(own, i++, dataCols); bytes += HistoryTab.RowBytes(row); if (bytes > Limits.MaxBytesPerResultSet) { memoryLimited = true; break; } rows.Add(row); } }
                     catch { DisposeView(own); throw; }
                     tab.AddRows(rows);
                     // The view passes to the background copy only when rows remain. Every other
@@ -309,7 +308,7 @@ namespace ResultsHistory
                         if (slow && i % 5 == 0) Thread.Sleep(1);
                         var row = ReadRow(view, i, cols);
                         bytesSoFar += HistoryTab.RowBytes(row);
-                        if (bytesSoFar > 134217728L) { p.MemoryLimited = true; break; }
+                        if (bytesSoFar > Limits.MaxBytesPerResultSet) { p.MemoryLimited = true; break; }
                         rows.Add(row);
                     }
                 }
@@ -350,7 +349,7 @@ namespace ResultsHistory
             var sw = Stopwatch.StartNew();
             // This blocks the calling thread for up to 2000 ms. On timeout the copy keeps going
             // until its next per-row check, and FinishBackground still runs afterwards.
-            if (!p.Done.Wait(2000)) { Log.Info($"background copy did not stop within {2000}ms"); return; }
+            if (!p.Done.Wait(Limits.CancelWaitMs)) { Log.Info($"background copy did not stop within {Limits.CancelWaitMs}ms"); return; }
             Log.Info($"background copy stopped in {sw.ElapsedMilliseconds}ms ({reason})");
         }
 

@@ -21,8 +21,8 @@ namespace ResultsHistory
                 if (v.Length > keep) return v.Substring(0, keep) + $"…  ({ByteCount(v):N0} bytes)";
                 return v; // already under the cap
             }
-            var clip = v.Length > 250;
-            var s = clip ? v.Substring(0, 250) : v;
+            var clip = v.Length > Limits.DisplayChars;
+            var s = clip ? v.Substring(0, Limits.DisplayChars) : v;
             // Replacement runs after clipping, so it touches at most 250 characters.
             if (s.IndexOfAny(LineChars) >= 0) s = s.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
             return clip ? s + "…" : s;
@@ -36,7 +36,7 @@ namespace ResultsHistory
             if (kind == ColumnKind.Binary && IsHex(v)) return v.Length > 130;
             // This mirrors Display: a value that would be clipped or has a line break is a link,
             // but a tab alone does not make one.
-            return v.Length > 250 || v.IndexOfAny(BreakChars) >= 0;
+            return v.Length > Limits.DisplayChars || v.IndexOfAny(BreakChars) >= 0;
         }
 
         public static string OneLine(string v)

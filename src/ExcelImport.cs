@@ -444,7 +444,7 @@ namespace ResultsHistory
             // Ticks are 100 ns, so 10000 ticks make one millisecond and adding 5000 rounds half
             // up. For example, 12:00:00.0004999 becomes 12:00:00.000 and 12:00:00.0005 becomes
             // 12:00:00.001.
-            return new DateTime((t.Ticks + 5000) / 10000 * 10000, DateTimeKind.Unspecified);
+            return new DateTime((t.Ticks + 5000) / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond, DateTimeKind.Unspecified);
         }
 
         private static TimeSpan TimeOf(ExcelDataReader reader, int i)

@@ -253,7 +253,7 @@ namespace ResultsHistory
             menu.Items.Add(Item("Copy Results (Tab-separated)", () => CopyText(t.ToDelimitedText('\t'))));
             menu.Items.Add(Item("Copy Results (Comma-separated)", () => CopyText(t.ToDelimitedText(','))));
             menu.Items.Add(Item("Copy Results (Pipe-separated)", () => CopyText(t.ToDelimitedText('|'))));
-            menu.Items.Add(Item($"Copy Results as HTML Table (first {500:N0} rows)", () => CopyHtml(t)));
+            menu.Items.Add(Item($"Copy Results as HTML Table (first {Limits.HtmlMaxRows:N0} rows)", () => CopyHtml(t)));
 
             menu.Items.Add(new Separator());
             var export = new MenuItem { Header = "Export to Excel" };
@@ -557,7 +557,7 @@ namespace ResultsHistory
                     },
                     CellTemplate = new DataTemplate { VisualTree = factory },
                     SortMemberPath = path,
-                    MaxWidth = 300,
+                    MaxWidth = Limits.MaxInitialColumnWidth,
                     ClipboardContentBinding = new Binding(path) { Mode = BindingMode.OneTime },
                 });
             }

@@ -104,9 +104,9 @@ namespace ResultsHistory
             // it open.
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                // 209715200 is 200 × 1048576, the 200 MB in the message. The check also keeps the
-                // int cast below in range.
-                if (stream.Length > 209715200L)
+                // The limit is the 200 MB in the message. The check also keeps the int cast below
+                // in range.
+                if (stream.Length > Limits.ExcelImportMaxFileBytes)
                 {
                     throw new InvalidDataException(string.Format("The file is {0:N0} MB; the limit is {1} MB.", stream.Length / 1048576.0, 200L));
                 }

@@ -107,7 +107,7 @@ namespace ResultsHistory
         public static long RowBytes(string[] r)
         {
             // For example, ["ab", null] gives (4+32)+(0+32) = 68 bytes.
-            long b = 0; foreach (string c in r) { b += (c == null ? 0 : c.Length * 2L) + 32; }   // payload + object overhead
+            long b = 0; foreach (string c in r) { b += (c == null ? 0 : c.Length * 2L) + Limits.PerCellOverheadBytes; }   // payload + object overhead
             return b;
         }
 
@@ -142,7 +142,7 @@ namespace ResultsHistory
         /// 1000-char cell cap; at most 500 rows.</summary>
         public string ToHtmlTable(out int rowsIncluded)
         {
-            const int MaxRows = 500, MaxCellChars = 1000;
+            const int MaxRows = Limits.HtmlMaxRows, MaxCellChars = Limits.HtmlMaxCellChars;
             Func<string, string> h = delegate (string v) {
                 if (v == null) { v = ""; }
                 // Cut before encoding, so the cap counts source characters and never splits an
@@ -241,7 +241,7 @@ namespace ResultsHistory
             string s = System.Text.RegularExpressions.Regex.Replace(string.Join(" ", lines), @"\s+", " ").Trim();
             if (s.Length == 0) { s = "(query)"; }
             // Capped at 80 characters plus an ellipsis.
-            return s.Length > 80 ? s.Substring(0, 80) + "…" : s;
+            return s.Length > Limits.QueryHintChars ? s.Substring(0, Limits.QueryHintChars) + "…" : s;
         }
     }
 

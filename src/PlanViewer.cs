@@ -160,8 +160,8 @@ namespace ResultsHistory
 
             try
             {
-                if (ErrorHandler.Failed(((IVsWindowFrame)Frame).GetProperty(-3008, out var floating))
-                        || (int)floating != 1)
+                if (ErrorHandler.Failed(((IVsWindowFrame)Frame).GetProperty((int)__VSFPROPID.VSFPROPID_FrameMode, out var floating))
+                        || (int)floating != (int)VSFRAMEMODE.VSFM_Float)
                     return;
 
                 var floater = System.Windows.Window.GetWindow(_root);
@@ -206,7 +206,7 @@ namespace ResultsHistory
             try
             {
                 ThreadHelper.ThrowIfNotOnUIThread();
-                ((IVsWindowFrame)Frame).SetProperty(-3011, this);
+                ((IVsWindowFrame)Frame).SetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, this);
             }
             catch (System.Exception ex) { Log.Error("PlanViewer.OnToolWindowCreated", ex); }
         }
@@ -407,8 +407,8 @@ namespace ResultsHistory
 
         // -------------------------------------------------------- window lifecycle
 
-        // Show state 10 marks the window as closing; the next show state 0 or 7 then
-        // releases the browser, and a later open starts a fresh one.
+        // FRAMESHOW_BeforeWinHidden marks the window as closing; the next FRAMESHOW_WinHidden or
+        // FRAMESHOW_WinClosed then releases the browser, and a later open starts a fresh one.
 
         public int OnShow(int fShow)
         {
@@ -417,19 +417,19 @@ namespace ResultsHistory
                 if (ResultsHistoryPackage.Instance?.TestHooks == true)
                     Log.Info($"PlanViewer: OnShow {fShow}");
 
-                // Closing is noted before the switch; a later show state 1 cancels it so the
+                // Closing is noted before the switch; a later FRAMESHOW_WinShown cancels it so the
                 // browser survives.
-                if (fShow == 10)
+                if (fShow == (int)__FRAMESHOW2.FRAMESHOW_BeforeWinHidden)
                     _closing = true;
 
                 switch (fShow)
                 {
-                    case 1:
+                    case (int)__FRAMESHOW.FRAMESHOW_WinShown:
                         _closing = false;
                         break;
 
-                    case 0:
-                    case 7:
+                    case (int)__FRAMESHOW.FRAMESHOW_WinHidden:
+                    case (int)__FRAMESHOW.FRAMESHOW_WinClosed:
                         if (_closing)
                         {
                             _closing = false;

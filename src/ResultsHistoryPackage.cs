@@ -98,7 +98,7 @@ namespace ResultsHistory
                     ExcelImportWindow.ShowFor(win, CurrentCaption, path);
                 }, (s, e) => { var c = (OleMenuCommand)s; c.Visible = true; c.Enabled = _currentEditor?.Target != null && Enabled && !SelfDisabled; });
                 // Test hooks, dynamic visibility only, off in normal use.
-                Add(mcs, 0x200, (s, e) => { Capture.TestFailRemaining = 3; Log.Info("test: next captures will fail"); }, TestStatus);
+                Add(mcs, 0x200, (s, e) => { Capture.TestFailRemaining = Limits.MaxConsecutiveFailures; Log.Info("test: next captures will fail"); }, TestStatus);
                 Add(mcs, 0x201, (s, e) => { Capture.TestSlowCopy = !Capture.TestSlowCopy; Log.Info($"test: slow copy = {Capture.TestSlowCopy}"); }, TestStatus);
                 Add(mcs, 0x202, (s, e) => DumpState(), TestStatus);
                 Add(mcs, 0x203, (s, e) => { var t = CurrentWindow?.Tabs.FirstOrDefault(); if (t != null) Store.CloseTab(t); }, TestStatus);
@@ -243,9 +243,9 @@ namespace ResultsHistory
                 var wf = win?.Frame as IVsWindowFrame;
                 // Close, dock and float only act on an existing viewer; none is created here.
                 if (wf == null) { Log.Info("test: show plan -> no viewer window"); return; }
-                if (Flag("close")) { Log.Info("test: show plan -> close hr=" + wf.CloseFrame(0x10100u)); return; }
+                if (Flag("close")) { Log.Info("test: show plan -> close hr=" + wf.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave)); return; }
                 var g = Guid.Empty;
-                int hr = wf.SetFramePos(Flag("dock") ? (VSSETFRAMEPOS)2 : (VSSETFRAMEPOS)3, ref g, 0, 0, 0, 0);
+                int hr = wf.SetFramePos(Flag("dock") ? VSSETFRAMEPOS.SFP_fTab : VSSETFRAMEPOS.SFP_fFloat, ref g, 0, 0, 0, 0);
                 Log.Info($"test: show plan -> {(Flag("dock") ? "dock" : "float")} hr={hr} {DescribeViewer(win)}");
                 return;
             }
