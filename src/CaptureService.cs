@@ -93,7 +93,7 @@ namespace ResultsHistory
             if (_internals != null) return true;
             if (_internalsFailed || editor == null) return false;
             var t = editor.GetType();
-            while (t != null && t.FullName != "Microsoft.SqlServer.Management.UI.VSIntegration.Editors.SqlScriptEditorControl") t = t.BaseType;
+            while (t != null && t.FullName != SsmsInternals.EditorTypeName) t = t.BaseType;
             // A failure is remembered for the session, and later windows do not retry.
             _internals = t == null ? null : SsmsInternals.TryCreate(t, out _);
             if (_internals == null)

@@ -347,7 +347,7 @@ namespace ResultsHistory
             // Walks base types so derived editor controls also count. Matching by full name needs
             // no compile-time reference to that type.
             for (var t = o?.GetType(); t != null; t = t.BaseType)
-                if (t.FullName == "Microsoft.SqlServer.Management.UI.VSIntegration.Editors.SqlScriptEditorControl") return true;
+                if (t.FullName == SsmsInternals.EditorTypeName) return true;
             return false;
         }
 

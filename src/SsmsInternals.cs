@@ -177,11 +177,10 @@ namespace ResultsHistory
             why = null;
             if (editor == null) { why = "No query window is active."; return null; }
             // A missing property or a non-bool value is treated as not blocking in this method.
-            bool Is<V>(object v) => v is V;
             var executing = FindProp(editor.GetType(), "IsExecuting")?.GetValue(editor);
-            if (Is<bool>(executing) && (bool)executing) { why = "The query window is running a query. Wait for it to finish."; return null; }
+            if (executing is true) { why = "The query window is running a query. Wait for it to finish."; return null; }
             var multi = FindProp(editor.GetType(), "IsMultipleServerConnection")?.GetValue(editor);
-            if (Is<bool>(multi) && (bool)multi) { why = "This query window is connected to several servers. Use a window connected to one server."; return null; }
+            if (multi is true) { why = "This query window is connected to several servers. Use a window connected to one server."; return null; }
             var field = FindField(editor.GetType(), "m_connection");
             if (field == null) { why = "This SSMS version does not expose the query window's connection."; return null; }
             if (!(field.GetValue(editor) is IDbConnection cn)) { why = "The query window is not connected. Connect it first."; return null; }
@@ -193,11 +192,10 @@ namespace ResultsHistory
 
         public static bool IsWindowExecuting(object editor)
         {
-            bool Is<V>(object v) => v is V;
             var executing = FindProp(editor?.GetType(), "IsExecuting")?.GetValue(editor);
             // Unlike GetWindowConnection, an unknown state (null editor, missing or non-bool
             // property) counts as executing.
-            return !Is<bool>(executing) || (bool)executing;
+            return executing is not false;
         }
 
         static FieldInfo FindField(Type t, string name)
