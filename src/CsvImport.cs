@@ -220,12 +220,12 @@ namespace ResultsHistory
             // silently drop the zeros. It stays text.
             if (!hasLeadingZero && (digits.Length > 0 && char.IsDigit(digits[0]) || digits.StartsWith(".")))
             {
-                if (!hasLeadingZero && long.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _))
+                if (long.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _))
                 { intDigits = digits.Length; return K.Integer; }
 
                 // Thousands separators and exponents are not accepted here, so "1,000" fails every
                 // numeric parse and ends up Text.
-                if (!hasLeadingZero && decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _))
+                if (decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _))
                 {
                     int dot = digits.IndexOf('.');
                     string whole = dot < 0 ? digits : digits.Substring(0, dot);
@@ -237,7 +237,7 @@ namespace ResultsHistory
                 }
                 // This is reached for exponent forms such as "1e5". An infinite result is refused
                 // and the value goes on to the date check.
-                if (!hasLeadingZero && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) && !double.IsInfinity(dv))
+                if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) && !double.IsInfinity(dv))
                     return K.Double;
             }
 

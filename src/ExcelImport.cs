@@ -314,7 +314,7 @@ namespace ResultsHistory
 
                 name = name ?? "column_" + Letter(i);
 
-                while (name.Length > 128) name = name.Substring(0, 128);
+                if (name.Length > 128) name = name.Substring(0, 128);
                 // Names are compared ignoring case, so "Total" and "TOTAL" count as duplicates.
                 while (!used.Add(name))
                     name = Truncate(name, 120 - Letter(i).Length) + "_column_" + Letter(i); // make it unique

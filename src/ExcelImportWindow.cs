@@ -397,7 +397,7 @@ namespace ResultsHistory
             catch (Exception ex)
             {
                 SetStatus("The folder dialog could not be shown: " + ExcelImport.FirstLine(ex.Message));
-                ResultsHistory.Log.Error("FolderPicker", ex);
+                Log.Error("FolderPicker", ex);
                 return;
             }
             if (folder != null)
@@ -500,7 +500,7 @@ namespace ResultsHistory
                     int n = 2;
                     while (!names.Add(candidate))
                     {
-                        candidate = ImportFile.DefaultTempName(info) + "_" + n;
+                        candidate = def + "_" + n;
                         n++;
                     }
                     _sheets.Add(new SheetRow

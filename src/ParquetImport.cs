@@ -460,7 +460,7 @@ namespace ResultsHistory
             bool exact = false;
             // Folder-derived columns were measured while their type was chosen, so only file-read
             // text and binary columns need this pass.
-            if (measureText && cols.Any(c => c.PartitionIndex < 0 && ((c.Type.T == T.Text || c.Type.T == T.Binary))))
+            if (measureText && cols.Any(c => c.PartitionIndex < 0 && (c.Type.T == T.Text || c.Type.T == T.Binary)))
             {
                 Measure(set, ct, progress);
                 exact = true;

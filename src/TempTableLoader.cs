@@ -174,8 +174,7 @@ namespace ResultsHistory
             // SqlBulkCopy is taken from the connection type's own assembly and namespace, so it
             // matches whichever SqlClient supplied the connection.
             Type connType = conn.GetType();
-            System.Reflection.Assembly sqlClient = connType.Assembly;
-            Type copyType = sqlClient.GetType(connType.Namespace + ".SqlBulkCopy", false)
+            Type copyType = connType.Assembly.GetType(connType.Namespace + ".SqlBulkCopy", false)
                             ?? throw new NotSupportedException("SqlBulkCopy was not found next to " + connType.FullName + ".");
             var copy = Activator.CreateInstance(copyType, conn);
             try
@@ -196,8 +195,7 @@ namespace ResultsHistory
                 {
                     // Reflection wraps the provider's exception, so it is unwrapped and the caller
                     // and Run's message handling see the provider's own exception.
-                    var inner = tie.InnerException;
-                    throw inner;
+                    throw tie.InnerException;
                 }
             }
             finally
