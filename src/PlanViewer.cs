@@ -1,4 +1,4 @@
-// The ssms-plan viewer, hosted in the Plan Viewer tool window.
+// The html-query-plan viewer, hosted in the Plan Viewer tool window.
 //
 // The XML of the plan SSMS is displaying is fetched by calling GetShowPlanXml on its
 // plan control, which returns the control's current plan without loading a new one.
