@@ -142,17 +142,16 @@ namespace ResultsHistory
         /// 1000-char cell cap; at most 500 rows.</summary>
         public string ToHtmlTable(out int rowsIncluded)
         {
-            const int MaxRows = Limits.HtmlMaxRows, MaxCellChars = Limits.HtmlMaxCellChars;
             Func<string, string> h = delegate (string v) {
                 if (v == null) { v = ""; }
                 // Cut before encoding, so the cap counts source characters and never splits an
                 // entity.
-                if (v.Length > MaxCellChars) { v = v.Substring(0, MaxCellChars) + "…"; }
+                if (v.Length > Limits.HtmlMaxCellChars) { v = v.Substring(0, Limits.HtmlMaxCellChars) + "…"; }
                 // Line breaks are replaced after encoding so the inserted <br> isn't escaped.
                 // "\r\n" goes first so a CRLF yields one <br>, not two.
                 return System.Net.WebUtility.HtmlEncode(v).Replace("\r\n", "<br>").Replace("\n", "<br>").Replace("\r", "<br>");
             };
-            rowsIncluded = Math.Min(Rows.Count, MaxRows);
+            rowsIncluded = Math.Min(Rows.Count, Limits.HtmlMaxRows);
             // Max guards against Rows exceeding TotalRows. With 1,200 rows the caption reads
             // "first 500 of 1,200 rows"; with 500 or fewer there is no caption.
             long total = Math.Max(TotalRows, Rows.Count);
